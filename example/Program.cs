@@ -46,7 +46,7 @@ namespace ATV71FactorySettingsExample
             Dictionary<string, string> values = new Dictionary<string, string>();
             ReadValues(device.ParametersManager, string.Empty, values);
             ReadValues(device.ExtraDataParametersManager, string.Empty, values);
-            foreach (KeyValuePair<string, ushort> register in device.Drive ?? new ATV71Drive())
+            foreach (KeyValuePair<string, ushort> register in device.Drive ?? new Dictionary<string, ushort>())
             {
                 values.Add("Drive " + register.Key, register.Value.ToString());
             }

@@ -19,17 +19,10 @@ using Ps2ParametersManager;
 
 namespace ATV71Dtm.Drive
 {
-    /// <summary>
-    /// The drive: its register values by parameter code.
-    /// </summary>
-    public class ATV71Drive : Dictionary<string, ushort>
-    {
-    }
-
     public class ATV71DeviceBrick : DeviceBrick
     {
-        public const string _FunctionsManagerPathWoDomainId = "#FunctionModule#FunctionModule.DD.UserFunctions";
-        public const string _RefreshServiceId = "RefreshConfigurationDevice";
+        private const string _FunctionsManagerPathWoDomainId = "#FunctionModule#FunctionModule.DD.UserFunctions";
+        private const string _RefreshServiceId = "RefreshConfigurationDevice";
 
         // Factory value, then the values of the user's project in RAM (and configuration 0),
         // configuration 1 and configuration 2; the user protected the parameters they changed.
@@ -108,7 +101,7 @@ namespace ATV71Dtm.Drive
 
             if (synchronized)
             {
-                Drive = new ATV71Drive();
+                Drive = new Dictionary<string, ushort>();
                 foreach (KeyValuePair<string, ushort[]> parameter in s_ParameterValues)
                 {
                     Drive.Add(parameter.Key, parameter.Value[1]);
@@ -125,9 +118,10 @@ namespace ATV71Dtm.Drive
         }
 
         /// <summary>
-        /// The drive attached to the device, null when no drive answers.
+        /// The drive attached to the device, its register values by parameter code; null when no
+        /// drive answers.
         /// </summary>
-        public ATV71Drive Drive { get; }
+        public Dictionary<string, ushort> Drive { get; }
 
         private static void AddConfiguration(ModelElement model, string id, int valuesColumn)
         {

@@ -2,6 +2,7 @@
 // write the drive's registers, the connection to the drive, the configuration ids and the host's
 // function and progress bar tools.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using ATV71Dtm.Drive;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
@@ -25,7 +26,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         /// <summary>
         /// The attached drive's registers, null when no drive answers.
         /// </summary>
-        public ATV71Drive Drive { get; }
+        public Dictionary<string, ushort> Drive { get; }
 
         /// <summary>
         /// The register's value as a boxed UInt16, or null when the drive does not answer.
