@@ -144,10 +144,15 @@ namespace ATV71FactorySettings
                     // We should execute the same actions if connected on line or off line
                     PleaseDialogBoxManager dialogBoxManager = new PleaseDialogBoxManager((DeviceBrick)m_DeviceBrick);
                     dialogBoxManager.LaunchWaitDialogBox();
-                    // The wait dialog is not closed if ExecuteFactorySettings throws, because
-                    // CloseWaitDialogBox is not in a finally block.
-                    resultOk = resultOk && ExecuteFactorySettings();
-                    dialogBoxManager.CloseWaitDialogBox();
+                    // The wait dialog is closed even if ExecuteFactorySettings throws.
+                    try
+                    {
+                        resultOk = resultOk && ExecuteFactorySettings();
+                    }
+                    finally
+                    {
+                        dialogBoxManager.CloseWaitDialogBox();
+                    }
                     MessageProcess(resultOk);
 
                     // Restores the command link that ExecuteFactorySettings closed for the store
@@ -270,12 +275,16 @@ namespace ATV71FactorySettings
                             stopWatch.Start();
                             // After the drive reset, the project is reset offline too. The
                             // personalization and all configurations are cleared only when that
-                            // offline reset succeeds. A failure here still leaves the online
-                            // result reported as success.
+                            // offline reset succeeds, and a failure ends in its error message.
                             if (DoOfflineFactoryResetForAllConfigurations())
                             {
                                 ResetPersonalizationInfo();
                                 m_PM.ResetAllConfigurations();
+                            }
+                            else
+                            {
+                                connection.Disconnect();
+                                return false;
                             }
                             stopWatch.Stop();
                         }
@@ -324,15 +333,18 @@ namespace ATV71FactorySettings
                     ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools.ProgressIndicator._HideStatusProgressBar(kernel);
                 }
 
-                // Also reached when the connection fails. In that case no message is set and the
-                // method still goes on to report success below.
+                // Also reached when the connection fails, which ends in an error.
                 connection.Disconnect();
+                if (connectionSuccess == false)
+                {
+                    SetMessage(ATV71FactorySettings.Properties.Resources.TITLE_FACTORY_SETTINGS, ATV71FactorySettings.Properties.Resources.ERROR_UNKNOWN);
+                    return false;
+                }
             }
             else
             {
                 // Offline, false selects the drive lock check on COD/COD2 against KEY. If the lock
-                // state cannot be determined, every step is skipped and the method still falls
-                // through to success.
+                // state cannot be determined, every step is skipped and the method fails.
                 if (IsConfOrDriveLocked(false, out _LockState))
                 {
                     if (_LockState == false)
@@ -368,6 +380,11 @@ namespace ATV71FactorySettings
                         SetMessage(ATV71FactorySettings.Properties.Resources.TITLE_CONFLOCK, ATV71FactorySettings.Properties.Resources.ERROR_CONFIG_LOCK);
                         return false;
                     }
+                }
+                else
+                {
+                    SetMessage(ATV71FactorySettings.Properties.Resources.TITLE_LOCAL_FACTORY_SETTINGS, ATV71FactorySettings.Properties.Resources.ERROR_UNKNOWN);
+                    return false;
                 }
             }
 
@@ -521,6 +538,7 @@ namespace ATV71FactorySettings
                 if (subDevice.SynchronousServiceExists(_DeviceRefreshServiceId))
                 {
                     subDeviceSuccess = subDevice.InitSynchronousDeviceService(_DeviceRefreshServiceId);
+                    bool serviceInitialized = subDeviceSuccess;
                     if (subDeviceSuccess)
                     {
                         object[] _Synchronous_DeviceService_OutputValues = subDevice.ExecuteSynchronousDeviceService(_DeviceRefreshServiceId, _Synchronous_DeviceService_InputValues);
@@ -544,7 +562,7 @@ namespace ATV71FactorySettings
                     {
                         subDeviceSuccess = _RefreshSubDevices(subDevice);
                     }
-                    if (subDeviceSuccess)
+                    if (serviceInitialized)
                     {
                         subDevice.EndSynchronousDeviceService(_DeviceRefreshServiceId);
                     }
@@ -931,12 +949,12 @@ namespace ATV71FactorySettings
                     }
                 }
 
-                // The lock holds only when a non-zero KEY differs from COD. Example: COD 1234 and
-                // KEY 1234 means unlocked, and KEY 1111 means locked. A KEY of 0 always means
-                // unlocked.
+                // The lock holds only when a non-zero KEY differs from both COD and COD2. Example:
+                // COD 1234 and KEY 1234 means unlocked, and KEY 1111 means locked. A KEY of 0
+                // always means unlocked.
                 if (_DriveKeyCode != 0)
                 {
-                    if (_DriveKeyCode == _DriveCode[0])
+                    if (_DriveKeyCode == _DriveCode[0] || _DriveKeyCode == _DriveCode[1])
                     {
                         lockState = false;
                     }
@@ -1105,7 +1123,7 @@ namespace ATV71FactorySettings
         /// <returns>Truue if success else false</returns>
         protected bool DoLaunchFactory()
         {
-            bool resultOK = false;
+            bool resultOK = true;
 
             // This connection tool is created but never connected.
             ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools.ConnectionManagerTool connection =
@@ -1220,14 +1238,12 @@ namespace ATV71FactorySettings
                 {
                     object valueOut = m_Servicetools.ReadFunction(_ParameterETI);
 
-                    // No value read
-                    if (valueOut == null)
+                    // No UInt16 value read
+                    if (!(valueOut is UInt16))
                     {
                         break;
                     }
 
-                    // This unboxing throws if the read returns something other than a boxed
-                    // UInt16.
                     UInt16 valueOutU16 = (UInt16)valueOut;
                     if ((valueOutU16 & 0x01) == 0)
                     {
@@ -1283,7 +1299,15 @@ namespace ATV71FactorySettings
                 // Wait for end of Saving
                 do
                 {
-                    UInt16 valueOutU16 = (UInt16)m_Servicetools.ReadFunction(_ParameterEEPS);
+                    object valueOut = m_Servicetools.ReadFunction(_ParameterEEPS);
+
+                    // No UInt16 value read
+                    if (!(valueOut is UInt16))
+                    {
+                        break;
+                    }
+
+                    UInt16 valueOutU16 = (UInt16)valueOut;
                     if ((valueOutU16 & 0x02) == 0)
                     {
                         BackupOK = true;

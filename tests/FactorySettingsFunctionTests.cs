@@ -136,18 +136,21 @@ namespace ATV71FactorySettings.Tests
         }
 
         [Theory]
-        [InlineData("1111", false)]
-        [InlineData("1234", true)]
-        public void OfflineTheDriveCodeLocksTheProjectUnlessKeyMatchesIt(string key, bool unlocked)
+        [InlineData("COD", "1111", "ERROR_CONFIG_LOCK")]
+        [InlineData("COD", "1234", "TEXT_FCS_SUCCESS")]
+        [InlineData("COD2", "1234", "TEXT_FCS_SUCCESS")]
+        [InlineData("COD", "OFF", "ERROR_UNKNOWN")]
+        public void OfflineADriveCodeLocksTheProjectUnlessKeyMatchesIt(string code, string key, string result)
         {
             ATV71DeviceBrick device = ATV71DeviceBrick._LoadProject(false);
-            SetValue(device, "MDL#DeviceParameters|CFG#RAM|PRM#COD|ATB#Value", "1234");
+            SetValue(device, "MDL#DeviceParameters|CFG#RAM|PRM#" + code + "|ATB#Value", "1234");
             SetValue(device, "MDL#DeviceParameters|CFG#RAM|PRM#KEY|ATB#Value", key);
             User user = new User(Choose("caFactorySettingsChoice", "fstMacroConf"));
+            bool unlocked = result == nameof(Resources.TEXT_FCS_SUCCESS);
 
             Assert.Equal(unlocked, user.Run(device));
 
-            Assert.Equal(new[] { unlocked ? Resources.TEXT_FCS_SUCCESS : Resources.ERROR_CONFIG_LOCK }, user.ResultTexts);
+            Assert.Equal(new[] { Resources.ResourceManager.GetString(result) }, user.ResultTexts);
             Assert.Equal(unlocked ? "1" : "2", Value(device, "RAM", "LAC"));
         }
 
@@ -182,6 +185,32 @@ namespace ATV71FactorySettings.Tests
 
             Assert.Equal(new[] { Resources.ERROR_FACTORY_SETTINGS }, user.ResultTexts);
             Assert.Equal("30", Value(device, "Conf1", "LTS"));
+        }
+
+        [Fact]
+        public void OnlineAnEepsThatCannotBeReadEndsInTheSavingError()
+        {
+            ATV71DeviceBrick device = ATV71DeviceBrick._LoadProject(true);
+            device.Drive.Remove("EEPS");
+            User user = new User(Choose("caSaveConfigurationChoice", "bcConfiguration1"));
+
+            Assert.False(user.Run(device));
+
+            Assert.Equal(new[] { Resources.ERROR_EEPROM_SAVING }, user.ResultTexts);
+            Assert.Equal("30", Value(device, "Conf1", "LTS"));
+        }
+
+        [Fact]
+        public void OnlineADriveThatDoesNotAnswerEndsInAnError()
+        {
+            ATV71DeviceBrick device = ATV71DeviceBrick._LoadProject(false);
+            device.ExtraDataParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#Synchronized|ATB#value").ChangeFrom(null, "YES");
+            User user = new User(Choose("caFactorySettingsChoice", "fstMacroConf"));
+
+            Assert.False(user.Run(device));
+
+            Assert.Equal(new[] { Resources.ERROR_UNKNOWN }, user.ResultTexts);
+            Assert.Equal("2", Value(device, "RAM", "LAC"));
         }
 
         [Fact]
