@@ -47,7 +47,7 @@ namespace ATV71FactorySettings
         private const string Divider = "CustomParam.Divider";
         private const string Offset = "CustomParam.Offset";
         private const string CustomizedPrmLabel = "CustomParam.Label";
-        private const string CustomizedPrmUint = "CustomParam.Unit";
+        private const string CustomizedPrmUnit = "CustomParam.Unit";
         private const string UnitCfg = "CustomParam.TextConfigured";
 
         private const string ATTRIBUTE_VALUE = "Value";
@@ -450,7 +450,7 @@ namespace ATV71FactorySettings
 
             // The attribute object itself is cached so ResetDeviceNameInfo can clear it later. The
             // first argument is overwritten inside and does not matter.
-            deviceNameAttrib = GetAttributeValue(deviceNameAttrib, ATTRIBUTE_DEVICE_NAME_PATH);
+            deviceNameAttrib = GetAttribute(deviceNameAttrib, ATTRIBUTE_DEVICE_NAME_PATH);
 
             parametersManager = m_DeviceBrick.ParametersManager as IPs2ParametersManagerPort;
 
@@ -461,13 +461,13 @@ namespace ATV71FactorySettings
         /// Looks up the attribute on this device, and if it is missing, on the parent device.
         /// Returns null when neither has it.
         /// </summary>
-        private IAttribute GetAttributeValue(IAttribute attribute, string ATTRIBUTE_PATH)
+        private IAttribute GetAttribute(IAttribute attribute, string in_AttributePath)
         {
-            attribute = m_DeviceBrick.ExtraDataParametersManager.GetAttribute(ATTRIBUTE_PATH);
+            attribute = m_DeviceBrick.ExtraDataParametersManager.GetAttribute(in_AttributePath);
 
             if (attribute == null && m_DeviceBrick.ParentDevice != null)
             {
-                attribute = m_DeviceBrick.ParentDevice.ExtraDataParametersManager.GetAttribute(ATTRIBUTE_PATH);
+                attribute = m_DeviceBrick.ParentDevice.ExtraDataParametersManager.GetAttribute(in_AttributePath);
             }
 
             if (attribute != null)
@@ -748,7 +748,7 @@ namespace ATV71FactorySettings
                                 ((IAttribute)conf.GetAttribute(Multiplier + index)).ChangeFrom(this, 1);
                                 ((IAttribute)conf.GetAttribute(Divider + index)).ChangeFrom(this, 1);
                                 ((IAttribute)conf.GetAttribute(Offset + index)).ChangeFrom(this, 0);
-                                ((IAttribute)conf.GetAttribute(CustomizedPrmUint + index)).ChangeFrom(this, string.Empty);
+                                ((IAttribute)conf.GetAttribute(CustomizedPrmUnit + index)).ChangeFrom(this, string.Empty);
                                 ((IAttribute)conf.GetAttribute(CustomizedPrmLabel + index)).ChangeFrom(this, string.Empty);
                                 ((IAttribute)conf.GetAttribute(UnitCfg + index)).ChangeFrom(this, string.Empty);
                             }
@@ -766,7 +766,7 @@ namespace ATV71FactorySettings
                             ((IAttribute)conf.GetAttribute(Multiplier + index)).ChangeFrom(this, 1);
                             ((IAttribute)conf.GetAttribute(Divider + index)).ChangeFrom(this, 1);
                             ((IAttribute)conf.GetAttribute(Offset + index)).ChangeFrom(this, 0);
-                            ((IAttribute)conf.GetAttribute(CustomizedPrmUint + index)).ChangeFrom(this, string.Empty);
+                            ((IAttribute)conf.GetAttribute(CustomizedPrmUnit + index)).ChangeFrom(this, string.Empty);
                             ((IAttribute)conf.GetAttribute(CustomizedPrmLabel + index)).ChangeFrom(this, string.Empty);
                             ((IAttribute)conf.GetAttribute(UnitCfg + index)).ChangeFrom(this, string.Empty);
                         }
@@ -806,32 +806,32 @@ namespace ATV71FactorySettings
             bool okPressed = false;
 
             IPs2ParametersManagerPort m_PM = m_DeviceBrick.ParametersManager as IPs2ParametersManagerPort;
-            IParameter cnfs0;
-            UInt16 cnfs0Value = 0;
-            IParameter cnfs1;
-            UInt16 cnfs1Value = 0;
+            IParameter cnf1;
+            UInt16 cnf1Value = 0;
+            IParameter cnf2;
+            UInt16 cnf2Value = 0;
             IParameter chm;
             UInt16 chmValue = 0;
             m_FactorySettingsOption.IsInMultiConf = false;
             m_FactorySettingsOption.IsInMultimotor = false;
             m_FactorySettingsOption.ActiveConf = ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools.ConfigurationId.__NONE;
 
-            // Read CNFS0 and CNFS1 parameter
-            cnfs0 = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF1") as IParameter;
-            cnfs1 = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF2") as IParameter;
+            // Read CNF1 and CNF2 parameter
+            cnf1 = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF1") as IParameter;
+            cnf2 = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF2") as IParameter;
             chm = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CHM") as IParameter;
             IParameter cst = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNFS") as IParameter;
 
-            if (cnfs0 != null)
+            if (cnf1 != null)
             {
                 // Convert string to Ushort 
-                cnfs0Value = Convert.ToUInt16(((IAttribute)cnfs0.GetAttribute(ATTRIBUTE_VALUE)).AsObject(), CultureInfo.InvariantCulture);
+                cnf1Value = Convert.ToUInt16(((IAttribute)cnf1.GetAttribute(ATTRIBUTE_VALUE)).AsObject(), CultureInfo.InvariantCulture);
             }
 
-            if (cnfs1 != null)
+            if (cnf2 != null)
             {
                 // Convert string to Ushort 
-                cnfs1Value = Convert.ToUInt16(((IAttribute)cnfs1.GetAttribute(ATTRIBUTE_VALUE)).AsObject(), CultureInfo.InvariantCulture);
+                cnf2Value = Convert.ToUInt16(((IAttribute)cnf2.GetAttribute(ATTRIBUTE_VALUE)).AsObject(), CultureInfo.InvariantCulture);
             }
             if (chm != null)
             {
@@ -840,7 +840,7 @@ namespace ATV71FactorySettings
             }
             // Multi-configuration is on when either CNF1 or CNF2 is non-zero. Multi-motor
             // additionally needs CHM equal to 1, and is never set without multi-configuration.
-            if (cnfs0Value > 0 || cnfs1Value > 0)
+            if (cnf1Value > 0 || cnf2Value > 0)
             {
                 m_FactorySettingsOption.IsInMultiConf = true;
                 if (chmValue == 1)
