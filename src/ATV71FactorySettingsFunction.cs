@@ -425,9 +425,8 @@ namespace ATV71FactorySettings
                     ATV71FactorySettings.Properties.Resources.ERROR_LOCAL_FACTORY_SETTINGS);
                 return false;
             }
-            bool resultOk = true;
 
-            return resultOk;
+            return true;
         }
         #endregion
 
@@ -549,9 +548,7 @@ namespace ATV71FactorySettings
 
                         if (_Synchronous_DeviceService_OutputValues != null && _Synchronous_DeviceService_OutputValues.Length > 0)
                         {
-                            bool idBool = _Synchronous_DeviceService_OutputValues[0] is bool;
-
-                            if (idBool)
+                            if (_Synchronous_DeviceService_OutputValues[0] is bool)
                             {
                                 subDeviceSuccess = (bool)_Synchronous_DeviceService_OutputValues[0];
                             }
@@ -820,7 +817,6 @@ namespace ATV71FactorySettings
             cnf1 = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF1") as IParameter;
             cnf2 = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF2") as IParameter;
             chm = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CHM") as IParameter;
-            IParameter cst = m_DeviceBrick.ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNFS") as IParameter;
 
             if (cnf1 != null)
             {
