@@ -920,7 +920,7 @@ namespace ATV71FactorySettings
                     if (!protectionEnabled)
                     {
                         // Protection is disabled
-                        _DriveCode[pathIndex] = 0;
+                        _DriveCode[pathIndex] = _NoProtectionCodeValue;
                     }
                     else if (UInt16.TryParse(CODvalue, out _DriveCode[pathIndex]) == false)
                     {
@@ -929,7 +929,7 @@ namespace ATV71FactorySettings
                     }
 
                     // It is considered lock if the code is not 0
-                    driveLocked[pathIndex] = _DriveCode[pathIndex] != 0;
+                    driveLocked[pathIndex] = _DriveCode[pathIndex] != _NoProtectionCodeValue;
 
                     ++pathIndex;
                 }
