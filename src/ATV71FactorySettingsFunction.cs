@@ -109,7 +109,7 @@ namespace ATV71FactorySettings
             });
         }
 
-           public ATV71FactorySettingsFunction(ArchitectureLayer.Architecture.IArchitectureElement serviceOwner)
+        public ATV71FactorySettingsFunction(ArchitectureLayer.Architecture.IArchitectureElement serviceOwner)
             : base(_ServiceId, _ServiceId, serviceOwner)
         {
             m_DeviceBrick = (IDeviceBrick)serviceOwner;
@@ -721,53 +721,51 @@ namespace ATV71FactorySettings
                     ((IAttribute)parameter.GetAttribute("Protection")).ChangeFrom(this, false);
                 }
             }
-                // Reset the customized display menus
+            // Reset the customized display menus
+            // In multi-configuration or multi-motor mode, the menus of all three
+            // configurations, 0 to 2, are cleared. Otherwise only configuration 0 is
+            // cleared.
+            if (m_ParametersManager.IsMultiConf || m_ParametersManager.IsMultiMotor)
+            {
+                myMenuConf0.Clear();
+                myMenuConf1.Clear();
+                myMenuConf2.Clear();
+                for (int confNum = 0; confNum <= 2; confNum++)
                 {
-                    // In multi-configuration or multi-motor mode, the menus of all three
-                    // configurations, 0 to 2, are cleared. Otherwise only configuration 0 is
-                    // cleared.
-                    if (((m_ParametersManager.IsMultiConf) || (m_ParametersManager.IsMultiMotor)))
+                    IConfiguration conf = m_DeviceBrick.ParametersManager.GetModel("DeviceParameters").GetConfiguration("UmasDisplay.Conf" + confNum);
+                    ((IAttribute)conf.GetAttribute(noItem)).ChangeFrom(this, 0);
+                    // Each display configuration holds 15 custom items, with indices 0 to
+                    // 14. Multiplier and Divider go back to 1 and the rest to 0 or empty,
+                    // so a cleared item scales as 1:1.
+                    for (int index = 0; index < 15; index++)
                     {
-                        myMenuConf0.Clear();
-                        myMenuConf1.Clear();
-                        myMenuConf2.Clear();
-                        for (int confNum = 0; confNum <= 2; confNum++)
-                        {
-                            IConfiguration conf = m_DeviceBrick.ParametersManager.GetModel("DeviceParameters").GetConfiguration("UmasDisplay.Conf" + confNum);
-                            ((IAttribute)conf.GetAttribute(noItem)).ChangeFrom(this, 0);
-                            // Each display configuration holds 15 custom items, with indices 0 to
-                            // 14. Multiplier and Divider go back to 1 and the rest to 0 or empty,
-                            // so a cleared item scales as 1:1.
-                            for (int index = 0; index < 15; index++)
-                            {
-                                ((IAttribute)conf.GetAttribute(menuItem + index)).ChangeFrom(this, 0);
-                                ((IAttribute)conf.GetAttribute(ParamAddress + index)).ChangeFrom(this, 0);
-                                ((IAttribute)conf.GetAttribute(Multiplier + index)).ChangeFrom(this, 1);
-                                ((IAttribute)conf.GetAttribute(Divider + index)).ChangeFrom(this, 1);
-                                ((IAttribute)conf.GetAttribute(Offset + index)).ChangeFrom(this, 0);
-                                ((IAttribute)conf.GetAttribute(CustomizedPrmUnit + index)).ChangeFrom(this, string.Empty);
-                                ((IAttribute)conf.GetAttribute(CustomizedPrmLabel + index)).ChangeFrom(this, string.Empty);
-                                ((IAttribute)conf.GetAttribute(UnitCfg + index)).ChangeFrom(this, string.Empty);
-                            }
-                        }
+                        ((IAttribute)conf.GetAttribute(menuItem + index)).ChangeFrom(this, 0);
+                        ((IAttribute)conf.GetAttribute(ParamAddress + index)).ChangeFrom(this, 0);
+                        ((IAttribute)conf.GetAttribute(Multiplier + index)).ChangeFrom(this, 1);
+                        ((IAttribute)conf.GetAttribute(Divider + index)).ChangeFrom(this, 1);
+                        ((IAttribute)conf.GetAttribute(Offset + index)).ChangeFrom(this, 0);
+                        ((IAttribute)conf.GetAttribute(CustomizedPrmUnit + index)).ChangeFrom(this, string.Empty);
+                        ((IAttribute)conf.GetAttribute(CustomizedPrmLabel + index)).ChangeFrom(this, string.Empty);
+                        ((IAttribute)conf.GetAttribute(UnitCfg + index)).ChangeFrom(this, string.Empty);
                     }
-                    else
-                    {
-                        myMenuConf0.Clear();
-                        IConfiguration conf = m_DeviceBrick.ParametersManager.GetModel("DeviceParameters").GetConfiguration("UmasDisplay.Conf0");
-                        ((IAttribute)conf.GetAttribute(noItem)).ChangeFrom(this, 0);
-                        for (int index = 0; index < 15; index++)
-                        {
-                            ((IAttribute)conf.GetAttribute(menuItem + index)).ChangeFrom(this, 0);
-                            ((IAttribute)conf.GetAttribute(ParamAddress + index)).ChangeFrom(this, 0);
-                            ((IAttribute)conf.GetAttribute(Multiplier + index)).ChangeFrom(this, 1);
-                            ((IAttribute)conf.GetAttribute(Divider + index)).ChangeFrom(this, 1);
-                            ((IAttribute)conf.GetAttribute(Offset + index)).ChangeFrom(this, 0);
-                            ((IAttribute)conf.GetAttribute(CustomizedPrmUnit + index)).ChangeFrom(this, string.Empty);
-                            ((IAttribute)conf.GetAttribute(CustomizedPrmLabel + index)).ChangeFrom(this, string.Empty);
-                            ((IAttribute)conf.GetAttribute(UnitCfg + index)).ChangeFrom(this, string.Empty);
-                        }
-                    }
+                }
+            }
+            else
+            {
+                myMenuConf0.Clear();
+                IConfiguration conf = m_DeviceBrick.ParametersManager.GetModel("DeviceParameters").GetConfiguration("UmasDisplay.Conf0");
+                ((IAttribute)conf.GetAttribute(noItem)).ChangeFrom(this, 0);
+                for (int index = 0; index < 15; index++)
+                {
+                    ((IAttribute)conf.GetAttribute(menuItem + index)).ChangeFrom(this, 0);
+                    ((IAttribute)conf.GetAttribute(ParamAddress + index)).ChangeFrom(this, 0);
+                    ((IAttribute)conf.GetAttribute(Multiplier + index)).ChangeFrom(this, 1);
+                    ((IAttribute)conf.GetAttribute(Divider + index)).ChangeFrom(this, 1);
+                    ((IAttribute)conf.GetAttribute(Offset + index)).ChangeFrom(this, 0);
+                    ((IAttribute)conf.GetAttribute(CustomizedPrmUnit + index)).ChangeFrom(this, string.Empty);
+                    ((IAttribute)conf.GetAttribute(CustomizedPrmLabel + index)).ChangeFrom(this, string.Empty);
+                    ((IAttribute)conf.GetAttribute(UnitCfg + index)).ChangeFrom(this, string.Empty);
+                }
             }
         }
 
