@@ -26,8 +26,6 @@ namespace ATV71FactorySettings.Tests
             return ((GroupElement)device.ParametersManager.GetModel("DeviceParameters").GetGroup("ParametersListDataSources.TVMenu." + confNum + "MyMenu")).Members.Count;
         }
 
-        // The jobs
-
         [Fact]
         public void OfflineFactorySettingsFromMacroConfigurationResetTheProject()
         {
@@ -98,8 +96,6 @@ namespace ATV71FactorySettings.Tests
             Assert.Equal(new ushort[] { 64, 0, 0 }, new[] { device.Drive["FCSI"], device.Drive["FCS"], device.Drive["SCS"] });
             Assert.Equal("30", Value(device, "Conf1", "LTS"));
         }
-
-        // The rules the jobs rest on
 
         [Theory]
         [InlineData(0, false)]
